@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Backend.Network.ProtocolSdk;
 
 namespace Lib.FrameReceiveEngine;
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using Backend.Network.ProtocolSdk;
 using Lib.Framework;
 using Lib.Framework.IPs;
 using Lib.Log;

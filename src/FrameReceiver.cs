@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Backend.Network.ProtocolSdk;
+using Lib.Framework;
 using Lib.Log;
 using Lib.Serialize;
 
@@ -92,6 +93,7 @@ internal sealed class FrameReceiver : IDisposable
                         if (AddressInfo != null && !string.IsNullOrEmpty(AddressInfo.IP))
                         {
                             FrameReceiveAPI.backend_disconnect_server(AddressInfo.IP);
+                            IsConnected = false;
                             Logger.Info(LogType,
                                 $"[DoWork thread]try to backend_disconnect_server, IpAddress {AddressInfo.IP}, port: {AddressInfo.Port}, IsConnected {IsConnected}");
                         }

@@ -1,0 +1,8 @@
+namespace Lib.FrameReceiveEngine;
+
+public enum VideoTypeEnum
+{
+    Backend,
+    BackendProxy,
+    Plugin
+}
