@@ -102,6 +102,16 @@ public class FrameReceiveWrapperTests : IDisposable
         return WaitFor(() => server.ClientChannels.Any(client => client.Order().SequenceEqual(channels)));
     }
 
+    private VideoBackendServer ShowTwoChannels(string ip, int port, out Guid first)
+    {
+        var server = Serve(ip, port);
+        Receive(ip, port);
+        first = Show(ip, 1);
+        Show(ip, 2);
+        Assert.True(Has(server, 1, 2));
+        return server;
+    }
+
     [Fact]
     public void DirectMode_HandsEachViewItsChannelsFramesAsBgr32()
     {
@@ -121,11 +131,7 @@ public class FrameReceiveWrapperTests : IDisposable
     [Fact]
     public void LostConnection_ReconnectsAndRegistersTheChannelsAgain()
     {
-        var server = Serve("127.0.0.3", 5703);
-        Receive("127.0.0.3", 5703);
-        Show("127.0.0.3", 1);
-        Show("127.0.0.3", 2);
-        Assert.True(Has(server, 1, 2));
+        var server = ShowTwoChannels("127.0.0.3", 5703, out _);
 
         server.Dispose();
         Assert.True(WaitFor(() => !FrameReceiveWrapper.CheckConnection("127.0.0.3")));
@@ -137,11 +143,7 @@ public class FrameReceiveWrapperTests : IDisposable
     [Fact]
     public void RegistrationByHandAndDisconnect()
     {
-        var server = Serve("127.0.0.4", 5704);
-        Receive("127.0.0.4", 5704);
-        Show("127.0.0.4", 1);
-        Show("127.0.0.4", 2);
-        Assert.True(Has(server, 1, 2));
+        var server = ShowTwoChannels("127.0.0.4", 5704, out _);
 
         FrameReceiveWrapper.UnRegisterChannels("127.0.0.4");
         Assert.True(Has(server));
@@ -200,10 +202,7 @@ public class FrameReceiveWrapperTests : IDisposable
     [Fact]
     public void IsCanDecodeFrame_PausesOneViewWhileTheOtherGoesOn()
     {
-        Serve("127.0.0.8", 5708);
-        Receive("127.0.0.8", 5708);
-        var guid = Show("127.0.0.8", 1);
-        Show("127.0.0.8", 2);
+        ShowTwoChannels("127.0.0.8", 5708, out var guid);
         Assert.True(Grows(1));
 
         FrameReceiveWrapper.IsCanDecodeFrame("127.0.0.8", [(CnlID)1], false, guid);
@@ -215,11 +214,7 @@ public class FrameReceiveWrapperTests : IDisposable
     [Fact]
     public void DisableVideo_StopsTheViewAndUnregistersAChannelWithNoViewLeft()
     {
-        var server = Serve("127.0.0.9", 5709);
-        Receive("127.0.0.9", 5709);
-        var guid = Show("127.0.0.9", 1);
-        Show("127.0.0.9", 2);
-        Assert.True(Has(server, 1, 2));
+        var server = ShowTwoChannels("127.0.0.9", 5709, out var guid);
 
         FrameReceiveWrapper.DisableVideo("127.0.0.9", (CnlID)1, guid);
         Assert.Null(FrameReceiveWrapper.GetVideoFrame("127.0.0.9", (CnlID)1, guid));
