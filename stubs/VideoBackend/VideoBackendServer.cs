@@ -171,8 +171,9 @@ public sealed class VideoBackendServer : IDisposable
                 _pipe = null;
                 _output("pipe: client left");
             }
-            catch (Exception) when (_stop.IsCancellationRequested)
+            catch (Exception)
             {
+                // stopped, or the proxy's client left abruptly: the loop decides
             }
         }
     }
