@@ -329,9 +329,9 @@ internal sealed class FrameReceiver : IDisposable
                 break;
             case VideoTypeEnum.Plugin:
                 _connectParameter.enable_plugin = 1;
+                uigInfo.Url.StringToBytes(_connectParameter.plugin_parameter.web_server_address, System.Text.Encoding.ASCII);
                 _connectParameter.ip = AddressInfo.IP;
                 _connectParameter.port = (ushort)AddressInfo.Port;
-                uigInfo.Url.StringToBytes(_connectParameter.plugin_parameter.web_server_address, System.Text.Encoding.ASCII);
                 break;
         }
 

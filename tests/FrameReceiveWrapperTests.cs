@@ -31,16 +31,16 @@ public class FrameReceiveWrapperTests : IDisposable
         _servers.ForEach(server => server.Dispose());
     }
 
-    private static byte[] RedFrames(int width, int height)
+    private static byte[] RedFrames()
     {
-        var frame = Enumerable.Repeat((byte)81, width * height).Concat(Enumerable.Repeat((byte)90, width * height / 4))
-            .Concat(Enumerable.Repeat((byte)240, width * height / 4));
+        var frame = Enumerable.Repeat((byte)81, Width * Height).Concat(Enumerable.Repeat((byte)90, Width * Height / 4))
+            .Concat(Enumerable.Repeat((byte)240, Width * Height / 4));
         return frame.Concat(frame).ToArray();
     }
 
-    private VideoBackendServer Serve(string ip, int port, string pipe = null, ushort width = Width, ushort height = Height)
+    private VideoBackendServer Serve(string ip, int port, string pipe = null)
     {
-        var server = new VideoBackendServer(IPAddress.Parse(ip), port, RedFrames(width, height), width, height, pipe, _serverLines.Enqueue);
+        var server = new VideoBackendServer(IPAddress.Parse(ip), port, RedFrames(), Width, Height, pipe, _serverLines.Enqueue);
         server.Start();
         _servers.Add(server);
         return server;
@@ -248,7 +248,7 @@ public class FrameReceiveWrapperTests : IDisposable
     [Fact]
     public void ProxyMode_SetsTheUigUpThroughThePipeAndAgainWhenItChanges()
     {
-        Serve("127.0.0.1", 5711, "FrameProxy_127.0.0.1", 1280, 720);
+        Serve("127.0.0.1", 5711, "FrameProxy_127.0.0.1");
         var uigInfo = new AddressInfo { IP = "127.0.0.1", Port = 8080, Url = "http://127.0.0.1:8080/a", ProxyPort = 5711 };
         Receive("127.0.0.1", 5900, VideoTypeEnum.BackendProxy, uigInfo);
         Show("127.0.0.1", 1);

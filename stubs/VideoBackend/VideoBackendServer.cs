@@ -141,7 +141,7 @@ public sealed class VideoBackendServer : IDisposable
             {
                 if (pipe is { IsConnected: true })
                 {
-                    pipe.Write(Encoding.ASCII.GetBytes($"delay {(int)Stopwatch.GetElapsedTime(start).TotalMilliseconds}\n"));
+                    pipe.Write(Encoding.ASCII.GetBytes($"delay {(int)Math.Ceiling(Stopwatch.GetElapsedTime(start).TotalMilliseconds)}\n"));
                 }
             }
             catch (Exception)
