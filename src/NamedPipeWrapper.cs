@@ -24,7 +24,7 @@ internal sealed class NamedPipeWrapper : IDisposable
     public void Init()
     {
         Dispose();
-        var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+        var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut);
         try
         {
             pipe.Connect(1000);

@@ -46,7 +46,6 @@ public static class FrameReceiveAPI
 
     public static bool backend_connect_server(ConnectParameter parameter)
     {
-        backend_disconnect_server(parameter.ip);
         var address = Encoding.ASCII.GetString(parameter.plugin_parameter.web_server_address ?? []).TrimEnd('\0');
         var client = new TcpClient();
         try
