@@ -301,8 +301,9 @@ public static class FrameReceiveWrapper
 
     public static void BackendUninitialize()
     {
+        var frameReceivers = FrameReceivers.Values.ToArray();
         Dispose();
-        while (FrameReceivers.Values.Any(item => item.IsConnected))
+        while (frameReceivers.Any(item => item.IsConnected))
         {
             Thread.Sleep(1);
         }

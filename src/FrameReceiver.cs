@@ -245,7 +245,7 @@ internal sealed class FrameReceiver : IDisposable
         if (!Videos.TryGetValue(cnlId, out var video))
         {
             video = new CnlVideoFrame();
-            Videos.TryAdd(cnlId, video);
+            video = Videos.GetOrAdd(cnlId, video);
         }
 
         var isSuccess = video.Add(videoFrame.Guid, videoFrame);
@@ -264,9 +264,10 @@ internal sealed class FrameReceiver : IDisposable
 
     public bool RemoveCnl(CnlID cnlId, Guid guid)
     {
+        var isSuccess = false;
         if (Videos.TryGetValue(cnlId, out var value))
         {
-            value.Remove(guid);
+            isSuccess = value.Remove(guid);
             if (value.CheckEmpty())
             {
                 Videos.TryRemove(cnlId, out _);
@@ -278,7 +279,7 @@ internal sealed class FrameReceiver : IDisposable
             RegisterChannel();
         }
 
-        return false;
+        return isSuccess;
     }
 
     public VideoFrame GetVideoFrame(CnlID cnlId, Guid guid)
@@ -329,6 +330,7 @@ internal sealed class FrameReceiver : IDisposable
                 break;
             case VideoTypeEnum.Plugin:
                 _connectParameter.enable_plugin = 1;
+                isAddressChanged |= (uigInfo.Url ?? string.Empty) != System.Text.Encoding.ASCII.GetString(_connectParameter.plugin_parameter.web_server_address).TrimEnd('\0');
                 uigInfo.Url.StringToBytes(_connectParameter.plugin_parameter.web_server_address, System.Text.Encoding.ASCII);
                 _connectParameter.ip = AddressInfo.IP;
                 _connectParameter.port = (ushort)AddressInfo.Port;

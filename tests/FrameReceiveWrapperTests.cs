@@ -194,6 +194,7 @@ public class FrameReceiveWrapperTests : IDisposable
         Assert.True(Has(server, 1));
 
         FrameReceiveWrapper.BackendUninitialize();
+        Assert.Contains("register 127.0.0.7, role RefBox, channels []", File.ReadAllText(SdkLog));
         FrameReceiveWrapper.BackendInitialize(SdkLog);
         Assert.False(FrameReceiveWrapper.ContainsKey("127.0.0.7"));
         Assert.True(WaitFor(() => server.ClientChannels.Length == 0));
