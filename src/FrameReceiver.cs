@@ -10,7 +10,7 @@ internal sealed class FrameReceiver : IDisposable
 {
     private readonly AutoResetEvent AutoResetEvent = new(false);
     private DebugInfo _debugInfo;
-    private readonly VideoDebugInfo DebugInfo;
+    private readonly VideoDebugInfo _videoDebugInfo;
     private ConnectParameter _connectParameter;
     private NamedPipeWrapper _namedPipeWrapper;
     private UIGWrapper _uigWrapper;
@@ -23,7 +23,7 @@ internal sealed class FrameReceiver : IDisposable
         VideoType = videoType;
         IsConnected = false;
         AddressInfo = beInfo;
-        DebugInfo = new VideoDebugInfo();
+        _videoDebugInfo = new VideoDebugInfo();
         _debugInfo = new DebugInfo();
         _connectParameter = new ConnectParameter();
         _connectParameter.enable_plugin = 0;
@@ -99,8 +99,7 @@ internal sealed class FrameReceiver : IDisposable
                         }
                         else
                         {
-                            var logType = LogType;
-                            Logger.Info(logType, $"[BackendProxy]DoWork Process, IpAddress {AddressInfo?.IP}, IsConnected {IsConnected}");
+                            Logger.Info(LogType, $"[BackendProxy]DoWork Process, IpAddress {AddressInfo?.IP}, IsConnected {IsConnected}");
                         }
                     }
                 }
@@ -168,45 +167,45 @@ internal sealed class FrameReceiver : IDisposable
         {
             if (VideoType == VideoTypeEnum.BackendProxy)
             {
-                DebugInfo.Lib_frame_decode_time = _namedPipeWrapper.FrameDelay;
-                if (DebugInfo.Lib_frame_decode_time > DebugInfo.Lib_frame_decode_timeMax)
+                _videoDebugInfo.Lib_frame_decode_time = _namedPipeWrapper.FrameDelay;
+                if (_videoDebugInfo.Lib_frame_decode_time > _videoDebugInfo.Lib_frame_decode_timeMax)
                 {
-                    DebugInfo.Lib_frame_decode_timeMax = DebugInfo.Lib_frame_decode_time;
+                    _videoDebugInfo.Lib_frame_decode_timeMax = _videoDebugInfo.Lib_frame_decode_time;
                 }
             }
             else
             {
                 FrameReceiveAPI.backend_get_debug_info(_connectParameter.ip, ref _debugInfo);
-                DebugInfo.Lib_buffer_level = _debugInfo.buffer_level;
-                DebugInfo.Lib_dispatcher_interval = _debugInfo.dispatcher_interval;
-                if (DebugInfo.Lib_dispatcher_interval > DebugInfo.Lib_dispatcher_intervalMax)
+                _videoDebugInfo.Lib_buffer_level = _debugInfo.buffer_level;
+                _videoDebugInfo.Lib_dispatcher_interval = _debugInfo.dispatcher_interval;
+                if (_videoDebugInfo.Lib_dispatcher_interval > _videoDebugInfo.Lib_dispatcher_intervalMax)
                 {
-                    DebugInfo.Lib_dispatcher_intervalMax = DebugInfo.Lib_dispatcher_interval;
+                    _videoDebugInfo.Lib_dispatcher_intervalMax = _videoDebugInfo.Lib_dispatcher_interval;
                 }
 
-                DebugInfo.Lib_miss_frame = _debugInfo.miss_frame;
-                DebugInfo.Lib_recv_interval = _debugInfo.recv_interval;
-                if (DebugInfo.Lib_recv_interval > DebugInfo.Lib_recv_intervalMax)
+                _videoDebugInfo.Lib_miss_frame = _debugInfo.miss_frame;
+                _videoDebugInfo.Lib_recv_interval = _debugInfo.recv_interval;
+                if (_videoDebugInfo.Lib_recv_interval > _videoDebugInfo.Lib_recv_intervalMax)
                 {
-                    DebugInfo.Lib_recv_intervalMax = DebugInfo.Lib_recv_interval;
+                    _videoDebugInfo.Lib_recv_intervalMax = _videoDebugInfo.Lib_recv_interval;
                 }
 
-                DebugInfo.Lib_frame_callback_cost_time = _debugInfo.frame_callback_cost_time;
-                if (DebugInfo.Lib_frame_callback_cost_time > DebugInfo.Lib_frame_callback_cost_timeMax)
+                _videoDebugInfo.Lib_frame_callback_cost_time = _debugInfo.frame_callback_cost_time;
+                if (_videoDebugInfo.Lib_frame_callback_cost_time > _videoDebugInfo.Lib_frame_callback_cost_timeMax)
                 {
-                    DebugInfo.Lib_frame_callback_cost_timeMax = DebugInfo.Lib_frame_callback_cost_time;
+                    _videoDebugInfo.Lib_frame_callback_cost_timeMax = _videoDebugInfo.Lib_frame_callback_cost_time;
                 }
 
-                DebugInfo.Lib_package_size = _debugInfo.package_size;
-                DebugInfo.Lib_frame_decode_time = _debugInfo.frame_decode_time;
-                if (DebugInfo.Lib_frame_decode_time > DebugInfo.Lib_frame_decode_timeMax)
+                _videoDebugInfo.Lib_package_size = _debugInfo.package_size;
+                _videoDebugInfo.Lib_frame_decode_time = _debugInfo.frame_decode_time;
+                if (_videoDebugInfo.Lib_frame_decode_time > _videoDebugInfo.Lib_frame_decode_timeMax)
                 {
-                    DebugInfo.Lib_frame_decode_timeMax = DebugInfo.Lib_frame_decode_time;
+                    _videoDebugInfo.Lib_frame_decode_timeMax = _videoDebugInfo.Lib_frame_decode_time;
                 }
             }
 
-            DebugInfo.IpAddress = _connectParameter.ip;
-            return DebugInfo;
+            _videoDebugInfo.IpAddress = _connectParameter.ip;
+            return _videoDebugInfo;
         }
         catch (Exception ex)
         {
@@ -244,8 +243,7 @@ internal sealed class FrameReceiver : IDisposable
     {
         if (!Videos.TryGetValue(cnlId, out var video))
         {
-            video = new CnlVideoFrame();
-            video = Videos.GetOrAdd(cnlId, video);
+            video = Videos.GetOrAdd(cnlId, new CnlVideoFrame());
         }
 
         var isSuccess = video.Add(videoFrame.Guid, videoFrame);
@@ -345,8 +343,7 @@ internal sealed class FrameReceiver : IDisposable
                 Videos[cnlid].ClearFrameQueue();
             }
 
-            var logType = LogType;
-            Logger.Info(logType,
+            Logger.Info(LogType,
                 $"Connect, IpAddress {_connectParameter.ip}, port: {_connectParameter.port},  IsConnected {IsConnected}, VideoType {VideoType}, webIp: {uigInfo?.IP}, webport: {uigInfo?.Port}, url: {uigInfo?.Url}");
         }
 
