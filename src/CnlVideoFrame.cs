@@ -30,7 +30,7 @@ internal class CnlVideoFrame : IDisposable
 
     public bool Remove(Guid guid)
     {
-        return _videos.TryRemove(guid, out var video);
+        return _videos.TryRemove(guid, out _);
     }
 
     public bool ClearFrameQueue()

@@ -43,9 +43,9 @@ internal class FrameCache : IDisposable
 
     public void Dispose()
     {
-        foreach (var _frameInfo in _frameInfos)
+        foreach (var frameInfo in _frameInfos)
         {
-            _frameInfo.Dispose();
+            frameInfo.Dispose();
         }
 
         _frameInfos.ClearArry();

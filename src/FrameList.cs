@@ -4,9 +4,9 @@ namespace Lib.FrameReceiveEngine;
 
 public sealed class FrameList : IDisposable
 {
-    private const int bufferLeng = 8;
+    private const int bufferCount = 8;
     private int _bufferIndex;
-    private readonly BufferData[] _videoBytes = new BufferData[bufferLeng];
+    private readonly BufferData[] _videoBytes = new BufferData[bufferCount];
 
     public FrameList()
     {
@@ -19,7 +19,7 @@ public sealed class FrameList : IDisposable
     public BufferData GetBufferData(int bufferSize)
     {
         _bufferIndex++;
-        if (_bufferIndex > (bufferLeng - 1))
+        if (_bufferIndex > (bufferCount - 1))
         {
             _bufferIndex = 0;
         }

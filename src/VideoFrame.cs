@@ -9,7 +9,7 @@ namespace Lib.FrameReceiveEngine;
 
 public sealed class VideoFrame
 {
-    private const int cacheLeng = 8;
+    private const int cacheFrameCount = 8;
     private readonly ConcurrentQueue<(BufferData Buffer, FrameInfo Info, long Time)> _frames = new();
     private readonly FrameList _frameList = new();
     private readonly FrameCache _frameCache;
@@ -29,7 +29,7 @@ public sealed class VideoFrame
         _maxDelay = maxDelay;
         _isDebug = isDebug;
         _logType = "VideoFrame_" + ip + "_" + channel + ".log";
-        _frameCache = new FrameCache(cacheLeng, channel);
+        _frameCache = new FrameCache(cacheFrameCount, channel);
         Guid = guid;
         IsDecodeFrame = true;
         Start();
